@@ -58,11 +58,17 @@ namespace main
 		}
 
 		/// <summary>
-		/// NEW_OBJ; returns the reply code.
+		/// Sends the message and reads the reply code.
 		/// </summary>
+		public byte Ask(Action<BinaryWriter> write)
+		{
+			Send( write );
+			return ReadByte();
+		}
+
 		public byte New(string type, string[] types, params object[] vals)
 		{
-			Send( w =>
+			return Ask( w =>
 			{
 				w.Write( (byte)1 );
 				WriteType( w, type );
@@ -70,15 +76,11 @@ namespace main
 				foreach(var val in vals)
 					WriteValue( w, val );
 			} );
-			return ReadByte();
 		}
 
-		/// <summary>
-		/// INVOKE; returns the reply code.
-		/// </summary>
 		public byte Invoke(string type, string name, string[] types, string retType, object target, params object[] vals)
 		{
-			Send( w =>
+			return Ask( w =>
 			{
 				w.Write( (byte)2 );
 				WriteType( w, type );
@@ -89,15 +91,14 @@ namespace main
 				foreach(var val in vals)
 					WriteValue( w, val );
 			} );
-			return ReadByte();
 		}
 
 		/// <summary>
-		/// GET_FIELD (5) or, with a value, SET_FIELD (6); returns the reply code.
+		/// GET_FIELD (5) or, with a value, SET_FIELD (6).
 		/// </summary>
 		public byte Field(byte operation, string type, string fieldType, string field, object target, params object[] val)
 		{
-			Send( w =>
+			return Ask( w =>
 			{
 				w.Write( operation );
 				WriteType( w, type );
@@ -107,7 +108,6 @@ namespace main
 				foreach(var v in val)
 					WriteValue( w, v );
 			} );
-			return ReadByte();
 		}
 
 		static void WriteTypes(BinaryWriter w, string[] types)
@@ -147,13 +147,9 @@ namespace main
 		byte[] Read(int count)
 		{
 			var chars = new char[ count * 2 ];
-			for(int got = 0; got < chars.Length; )
-			{
-				var read = process.StandardOutput.ReadAsync( chars, got, chars.Length - got );
-				if( !read.Wait( 10000 ) || read.Result == 0 )
-					throw new EndOfStreamException( "No reply" );
-				got += read.Result;
-			}
+			var read = process.StandardOutput.ReadBlockAsync( chars, 0, chars.Length );
+			if( !read.Wait( 10000 ) || read.Result < chars.Length )
+				throw new EndOfStreamException( "No reply" );
 			return Convert.FromHexString( chars );
 		}
 

@@ -94,8 +94,7 @@ namespace main
 		public void UnknownOperationGivesInvalidOp()
 		{
 			using var bridge = Bridge.Booted();
-			bridge.Send( w => w.Write( (byte)9 ) );
-			Assert.Equal( 3, bridge.ReadByte() );
+			Assert.Equal( 3, bridge.Ask( w => w.Write( (byte)9 ) ) );
 			Assert.Equal( 0, bridge.Field( 5, IntType, IntType, "MaxValue", null ) );
 		}
 	}
