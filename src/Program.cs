@@ -13,7 +13,7 @@ namespace main
 		/// </summary>
 		static int next = 16;
 		static IDictionary<int,object> objects = new Dictionary<int, object>();
-		static IDictionary<object,int> objectsBack = new Dictionary<object, int>();
+		static IDictionary<object,int> objectsBack = new Dictionary<object, int>( ReferenceEqualityComparer.Instance );
 
 		/// <summary>
 		/// Adds a value to the list of refs and returns its key.
@@ -23,8 +23,8 @@ namespace main
 		/// <param name="obj">The value to add to the list.</param>
 		static int AddValue(object obj)
 		{
-			// Lookup uses the object's own equality, so an object that compares equal to one
-			// already stored gets the existing key rather than a new one.
+			// Lookup is by reference, so only the same object gets the existing key; one that
+			// merely compares equal gets a new one.
 			if(objectsBack.ContainsKey(obj))
 				return objectsBack[obj];
 			objects[next] = obj;
@@ -270,8 +270,7 @@ namespace main
 					// The length is the number of UTF-16 chars, which matches ReadChars on the
 					// reading side.
 					stdOut.Write( value.Length );
-					foreach(var c in value)
-						stdOut.Write( c );
+					stdOut.Write( value.ToCharArray() );
 					return;
 				default:
 					// A reference is written as the bare key with no tag in front; the reader

@@ -97,5 +97,28 @@ namespace main
 			Assert.Equal( 3, bridge.Ask( w => w.Write( (byte)9 ) ) );
 			Assert.Equal( 0, bridge.Field( 5, IntType, IntType, "MaxValue", null ) );
 		}
+
+		[Fact]
+		public void StringWithASurrogatePairComesBackWhole()
+		{
+			using var bridge = Bridge.Booted();
+			bridge.New( BuilderType, [ StringType ], "a😀b" );
+			Assert.Equal( 0, bridge.Invoke( BuilderType, "ToString", [], StringType, bridge.ReadValue() ) );
+			Assert.Equal( "a😀b", bridge.ReadValue() );
+		}
+
+		[Fact]
+		public void EqualObjectsGetTheirOwnKeys()
+		{
+			using var bridge = Bridge.Booted();
+			bridge.New( TupleType, [ IntType, IntType ], 1, 2 );
+			var first = bridge.ReadValue();
+			bridge.New( TupleType, [ IntType, IntType ], 1, 2 );
+			var second = bridge.ReadValue();
+			Assert.NotEqual( first, second );
+			bridge.Field( 6, TupleType, IntType, "Item1", second, 7 );
+			bridge.Field( 5, TupleType, IntType, "Item1", first );
+			Assert.Equal( 1, bridge.ReadValue() );
+		}
 	}
 }
