@@ -20,14 +20,7 @@ namespace main
 		{
 			RedirectStandardInput = true,
 			RedirectStandardOutput = true,
-			RedirectStandardError = true,
 		} );
-
-		public Bridge()
-		{
-			// The trace lines on stderr are drained and dropped.
-			process.BeginErrorReadLine();
-		}
 
 		/// <summary>
 		/// Starts the program and answers its BOOT as a person typing would.
