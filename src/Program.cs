@@ -79,15 +79,27 @@ namespace main
 						{
 							vals[i] = ReadNetValue();
 						}
+						if( classType == null || Array.IndexOf( types, null ) >= 0 )
+						{
+							stdOut.Write( INVALID_TYPE );
+							continue;
+						}
 						var constructorOpt = classType.GetConstructor(types);
 						if( constructorOpt == null )
 						{
 							stdOut.Write( INVALID_SIGNATURE );
 							continue;
 						}
-						var obj = constructorOpt.Invoke(vals);
-						stdOut.Write( SUCCESS );
-						WriteNetValue(obj);
+						try
+						{
+							var obj = constructorOpt.Invoke(vals);
+							stdOut.Write( SUCCESS );
+							WriteNetValue(obj);
+						}
+						catch( Exception )
+						{
+							stdOut.Write( EXCEPTION );
+						}
 					} continue;
 					// Invoke a method on a .NET object.
 					case INVOKE:
@@ -109,6 +121,11 @@ namespace main
 						{
 							vals[i] = ReadNetValue();
 						}
+						if( baseType == null || retType == null || Array.IndexOf( types, null ) >= 0 )
+						{
+							stdOut.Write( INVALID_TYPE );
+							continue;
+						}
 						var methodOpt = baseType.GetMethod(name, types);
 						// The declared return type must match exactly; a base type or interface
 						// gives INVALID_SIGNATURE.
@@ -117,9 +134,16 @@ namespace main
 							stdOut.Write( INVALID_SIGNATURE );
 							continue;
 						}
-						var res = methodOpt.Invoke( obj, vals );
-						stdOut.Write( SUCCESS );
-						WriteNetValue( res );
+						try
+						{
+							var res = methodOpt.Invoke( obj, vals );
+							stdOut.Write( SUCCESS );
+							WriteNetValue( res );
+						}
+						catch( Exception )
+						{
+							stdOut.Write( EXCEPTION );
+						}
 					} continue;
 					// Get a field from a .NET object.
 					case GET_FIELD:
@@ -128,15 +152,27 @@ namespace main
 						var retType = ReadType();
 						var field = ReadString();
 						var obj = ReadNetValue();
+						if( baseType == null || retType == null )
+						{
+							stdOut.Write( INVALID_TYPE );
+							continue;
+						}
 						var fieldOpt = baseType.GetField(field);
 						if( fieldOpt == null || fieldOpt.FieldType != retType )
 						{
 							stdOut.Write( INVALID_SIGNATURE );
 							continue;
 						}
-						var res = fieldOpt.GetValue( obj );
-						stdOut.Write( SUCCESS );
-						WriteNetValue( res );
+						try
+						{
+							var res = fieldOpt.GetValue( obj );
+							stdOut.Write( SUCCESS );
+							WriteNetValue( res );
+						}
+						catch( Exception )
+						{
+							stdOut.Write( EXCEPTION );
+						}
 					} continue;
 					// Set a field from a .NET object.
 					case SET_FIELD:
@@ -146,14 +182,26 @@ namespace main
 						var field = ReadString();
 						var obj = ReadNetValue();
 						var val = ReadNetValue();
+						if( baseType == null || valueType == null )
+						{
+							stdOut.Write( INVALID_TYPE );
+							continue;
+						}
 						var fieldOpt = baseType.GetField(field);
 						if( fieldOpt == null || fieldOpt.FieldType != valueType )
 						{
 							stdOut.Write( INVALID_SIGNATURE );
 							continue;
 						}
-						fieldOpt.SetValue( obj, val );
-						stdOut.Write( SUCCESS );
+						try
+						{
+							fieldOpt.SetValue( obj, val );
+							stdOut.Write( SUCCESS );
+						}
+						catch( Exception )
+						{
+							stdOut.Write( EXCEPTION );
+						}
 					} continue;
 					// Garbage collect an object.
 					case GC:
@@ -176,8 +224,15 @@ namespace main
 		{
 			var asm = ReadString();
 			var type = ReadString();
-			var assemby = Assembly.Load(asm);
-			return assemby.GetType(type);
+			try
+			{
+				var assemby = Assembly.Load(asm);
+				return assemby.GetType(type);
+			}
+			catch( FileNotFoundException )
+			{
+				return null;
+			}
 		}
 
 		static string ReadString()
@@ -293,6 +348,7 @@ namespace main
 		const byte INVALID_SIGNATURE = 1;
 		const byte INVALID_TYPE = 2;
 		const byte INVALID_OP = 3;
+		const byte EXCEPTION = 4;
 
 		private static BinaryWriter stdOut;
 		private static BinaryReader stdIn;

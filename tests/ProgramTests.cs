@@ -29,6 +29,8 @@ namespace main
 		{
 			using var bridge = Bridge.Booted();
 			Assert.Equal( 1, bridge.New( BuilderType, [ LongType ], 1L ) );
+			Assert.Equal( 2, bridge.New( "NoSuchType", [] ) );
+			Assert.Equal( 4, bridge.New( BuilderType, [ IntType ], -1 ) );
 			Assert.Equal( 0, bridge.New( BuilderType, [ StringType ], "a" ) );
 			Assert.True( Assert.IsType<Ref>( bridge.ReadValue() ).Key >= 16 );
 		}
@@ -40,6 +42,7 @@ namespace main
 			bridge.New( BuilderType, [ StringType ], "a" );
 			var builder = bridge.ReadValue();
 			Assert.Equal( 1, bridge.Invoke( BuilderType, "Append", [ StringType ], ObjectType, builder, "b" ) );
+			Assert.Equal( 4, bridge.Invoke( IntType, "Parse", [ StringType ], IntType, null, "x" ) );
 			Assert.Equal( 0, bridge.Invoke( BuilderType, "Append", [ StringType ], BuilderType, builder, "b" ) );
 			Assert.Equal( builder, bridge.ReadValue() );
 			Assert.Equal( 0, bridge.Invoke( BuilderType, "ToString", [], StringType, builder ) );
@@ -53,6 +56,7 @@ namespace main
 		{
 			using var bridge = Bridge.Booted();
 			Assert.Equal( 1, bridge.Field( 5, IntType, LongType, "MaxValue", null ) );
+			Assert.Equal( 4, bridge.Field( 5, TupleType, IntType, "Item1", null ) );
 			Assert.Equal( 0, bridge.Field( 5, IntType, IntType, "MaxValue", null ) );
 			Assert.Equal( int.MaxValue, bridge.ReadValue() );
 		}
