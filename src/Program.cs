@@ -37,10 +37,10 @@ namespace main
 		{
 			stdOut = new BinaryWriter(new HexStdOut( new StreamWriter( Console.OpenStandardOutput(), Encoding.ASCII)));
 			stdIn = new BinaryReader(new HexStdIn( new StreamReader( Console.OpenStandardInput(), Encoding.ASCII)));
-			Main_();
+			Serve();
 		}
 
-		static void Main_()
+		static void Serve()
 		{
 
 			var err = Console.Error;
