@@ -49,9 +49,9 @@ namespace main
 			// taking any operations.
 			stdOut.Write( BOOT );
 			err.WriteLine("write 1");
-			var a = stdIn.ReadByte();
-			if( a != BOOT )
-				throw new InvalidOperationException($"Not BOOT: {(char)a}");
+			var reply = stdIn.ReadByte();
+			if( reply != BOOT )
+				throw new InvalidOperationException($"Not BOOT: {(char)reply}");
 			err.WriteLine("read 2");
 			stdOut.Write( BOOT );
 			err.WriteLine("write 3");
