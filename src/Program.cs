@@ -226,8 +226,7 @@ namespace main
 			var type = ReadString();
 			try
 			{
-				var assemby = Assembly.Load(asm);
-				return assemby.GetType(type);
+				return Assembly.Load(asm).GetType(type);
 			}
 			catch( FileNotFoundException )
 			{
